@@ -1,0 +1,446 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+using App.Localization;
+
+namespace Dropwall
+{
+
+public class SettingsForm : Form
+{
+    private readonly Config _cfg;
+    private readonly Logger _log;
+    private TextBox tbProcess, tbExe, tbAdapterKw, tbConnectBtns;
+    private readonly TextBox[] tbPaths = new TextBox[3];
+    private readonly TextBox[] tbArgs = new TextBox[3];
+    private readonly Label[] lblOtherProc = new Label[3];
+    private Label lblTargetProc;
+    private Panel content;
+    private int y = 12;
+
+    // Layout: labels at x=12, fields at x=360, field width 420.
+    private const int LeftX = 12;
+    private const int FieldX = 360;
+    private const int FieldWidth = 420;
+
+    public SettingsForm(Config cfg, Logger log)
+    {
+        _cfg = cfg;
+        _log = log;
+        Text = Localizer.T(StringCache.StringAt569()) + AppInfo.NameWithVersion;
+        StartPosition = FormStartPosition.CenterScreen;
+        FormBorderStyle = FormBorderStyle.Sizable; // make window maximizable / resizable
+        MaximizeBox = true;
+        MinimizeBox = false;
+        Font = new Font(StringCache.StringAt743(), 9f);
+        try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
+
+        content = new Panel { AutoScroll = true };
+        content.Controls.Add(makeLabel(StringCache.CachedText851()));
+        cbLang = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        cbLang.Items.AddRange(new object[] {
+            StringCache.CachedText852(),
+            StringCache.CachedText853(),
+            StringCache.CachedText854() });
+        cbLang.SetBounds(FieldX, y, 220, 24);
+        content.Controls.Add(cbLang);
+        y += 30;
+        H(Localizer.T(StringCache.StringAt571()) + StringCache.Separator());
+
+    tbExe = R(Localizer.T(StringCache.StringAt573()), true);
+    tbProcess = R(Localizer.T(StringCache.StringAt575()), false);
+    tbProcess.ReadOnly = true;
+    tbExe.TextChanged += delegate { tbProcess.Text = ProcNameFromPath(tbExe.Text, _cfg.ConnectionProcessName); };
+
+        nudWait = N(Localizer.T(StringCache.StringAt577()), 1, 120, 1);
+
+        content.Controls.Add(makeLabel(Localizer.T(StringCache.StringAt579())));
+        cbDetect = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        cbDetect.Items.AddRange(new object[] { Localizer.T(StringCache.StringAt581()), Localizer.T(StringCache.StringAt583()), Localizer.T(StringCache.StringAt585()), Localizer.T(StringCache.StringAt587()) });
+        cbDetect.SetBounds(FieldX, y, 420, 24); content.Controls.Add(cbDetect); y += 28;
+        tbAdapterKw = R(Localizer.T(StringCache.StringAt589()), false);
+        tbConnectBtns = R(Localizer.T(StringCache.StringAt591()), false);
+        cbKeepRunning = CB(Localizer.T(StringCache.StringAt593()));
+        cbAutoConnect = CB(Localizer.T(StringCache.StringAt595()));
+        nudRestart = N(Localizer.T(StringCache.StringAt597()), 0, 3600, 10);
+
+        var btnInspect = new Button();
+        btnInspect.SetBounds(FieldX, y + 2, 195, 28);
+        btnInspect.Text = Localizer.T(StringCache.StringAt599());
+        btnInspect.Click += OnDiagnostics;
+        content.Controls.Add(btnInspect);
+
+        var btnInspectApp = new Button();
+        btnInspectApp.SetBounds(FieldX + 205, y + 2, 195, 28);
+        btnInspectApp.Text = Localizer.T(StringCache.StringAt601());
+        btnInspectApp.Click += OnAppDiagnostics;
+        content.Controls.Add(btnInspectApp);
+
+        y += 38;
+
+    H(Localizer.T(StringCache.StringAt603()));
+
+            for (int ti = 0; ti < 3; ti++)
+            {
+                int row = ti;
+                tbPaths[ti] = R(StringCache.DefaultValue(), true);
+                lblOtherProc[ti] = lblTargetProc;
+                tbPaths[ti].TextChanged += delegate { UpdateTargetProcName(row); };
+                tbArgs[ti] = R(Localizer.T(StringCache.StringAt605()), false);
+                new ToolTip().SetToolTip(tbArgs[ti], Localizer.T(StringCache.StringAt607()));
+            }
+
+            cbStartOnLaunch = CB(Localizer.T(StringCache.StringAt617()) + StringCache.Separator() + Localizer.T(StringCache.StringAt619()));
+            cbAutoRestartTarget = CB(Localizer.T(StringCache.StringAt621()));
+            cbKeepTarget = CB(Localizer.T(StringCache.StringAt623()));
+
+        H(Localizer.T(StringCache.StringAt625()));
+        nudPoll = N(Localizer.T(StringCache.StringAt627()), 200, 10000, 100);
+
+        content.Controls.Add(makeLabel(Localizer.T(StringCache.StringAt629())));
+        cbWhenMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        cbWhenMode.SetBounds(FieldX, y, 420, 24);
+        cbWhenMode.Items.AddRange(new object[] { Localizer.T(StringCache.StringAt631()), Localizer.T(StringCache.StringAt633()) });
+        content.Controls.Add(cbWhenMode);
+        y += 28;
+        cbBlockFw = CB(Localizer.T(StringCache.StringAt635()));
+        cbWhenMode.SelectedIndexChanged += (s, e) =>
+        {
+            bool closeMode = cbWhenMode.SelectedIndex == 0;
+            if (closeMode) cbBlockFw.Checked = true;
+            cbBlockFw.Enabled = !closeMode;
+        };
+
+        cbRunElevatedTarget = CB(Localizer.T(StringCache.StringAt637()));
+        H(Localizer.T(StringCache.StringAt639()) + StringCache.Separator());
+        cbNoUacLaunch = CB(Localizer.T(StringCache.StringAt641()));
+        cbAutostartLogon = CB(Localizer.T(StringCache.StringAt643()));
+        cbNoUacLaunch.CheckedChanged += (s, e) => { cbAutostartLogon.Enabled = cbNoUacLaunch.Checked; };
+        cbWatchdog = CB(Localizer.T(StringCache.StringAt739()) + StringCache.Separator() + Localizer.T(StringCache.StringAt741()));
+        cbMinToTray = CB(Localizer.T(StringCache.StringAt645()));
+        cbShowOnDrop = CB(Localizer.T(StringCache.StringAt647()));
+        cbSound = CB(Localizer.T(StringCache.StringAt611()));
+
+        int desired = y + 8;
+        int gutter = SystemInformation.VerticalScrollBarWidth + 6;
+        int maxAllowed = Screen.PrimaryScreen.WorkingArea.Height - 60;
+        int adjusted = Math.Min(desired + 48, maxAllowed);
+        ClientSize = new Size(796 + gutter, adjusted);
+
+        var pnlFooter = new Label();
+        pnlFooter.BorderStyle = BorderStyle.Fixed3D;
+        pnlFooter.AutoSize = false;
+        pnlFooter.SetBounds(0, ClientSize.Height - 48, ClientSize.Width, 2);
+        pnlFooter.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+
+        var okbtn = new Button();
+        okbtn.SetBounds(ClientSize.Width - 200, ClientSize.Height - 38, 90, 30);
+        okbtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+        okbtn.Text = StringCache.CachedText855();
+        okbtn.DialogResult = DialogResult.OK;
+
+        okbtn.Click += OnOk;
+
+        var cancel = new Button();
+        cancel.SetBounds(ClientSize.Width - 104, ClientSize.Height - 38, 90, 30);
+        cancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+        cancel.Text = Localizer.T(StringCache.StringAt649());
+        cancel.DialogResult = DialogResult.Cancel;
+
+        AcceptButton = okbtn;
+        CancelButton = cancel;
+
+        content.SetBounds(0, 0, ClientSize.Width, ClientSize.Height - 48);
+        content.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+
+        Controls.Add(content);
+        Controls.Add(pnlFooter);
+        Controls.Add(okbtn);
+        Controls.Add(cancel);
+
+        // Start at a reasonable size but allow resize and maximize. Also set a minimum size so content doesn't get clipped catastrophically.
+        MinimumSize = new Size(520, 320);
+
+        LoadfromConfig();
+    }
+
+    private ComboBox cbDetect, cbWhenMode, cbLang;
+    private NumericUpDown nudPoll, nudWait, nudRestart;
+    private CheckBox cbKeepRunning, cbAutoConnect, cbStartOnLaunch, cbAutoRestartTarget, cbKeepTarget, cbBlockFw, cbRunElevatedTarget, cbNoUacLaunch, cbAutostartLogon, cbWatchdog, cbMinToTray, cbShowOnDrop, cbSound;
+
+    // Keep the window inside the working area of its screen and center it there.
+    protected override void OnShown(EventArgs e)
+    {
+        base.OnShown(e);
+        try
+        {
+            Rectangle work = Screen.FromControl(this).WorkingArea;
+            int chrome = Height - ClientSize.Height;
+            int maxClient = work.Height - chrome - 8;
+            if (maxClient > 200 && ClientSize.Height > maxClient)
+                ClientSize = new Size(ClientSize.Width, maxClient);
+            int left = work.Left + Math.Max(0, (work.Width - Width) / 2);
+            int top = work.Top + Math.Max(0, (work.Height - Height) / 2);
+            Location = new Point(left, top);
+        }
+        catch { }
+    }
+
+    // ---- Buttons & dynamic control creation ---------------------------------
+
+    private TextBox R(string label, bool hasBrowse)
+    {
+        lblTargetProc = makeLabel(label);
+        content.Controls.Add(lblTargetProc);
+
+        var tb = new TextBox();
+        tb.SetBounds(FieldX, y, hasBrowse ? FieldWidth - 40 : FieldWidth, 24);
+        content.Controls.Add(tb);
+
+        if (hasBrowse)
+        {
+            var btn = new Button();
+            btn.SetBounds(LeftX + 732, y - 1, 36, 26);
+            btn.Text = StringCache.CachedText850();
+            btn.Click += delegate
+            {
+                using (var dlg = new OpenFileDialog())
+                {
+                    dlg.Filter = Localizer.T(StringCache.StringAt567());
+                    try { dlg.FileName = tb.Text; } catch { }
+                    if (dlg.ShowDialog(this) == DialogResult.OK) tb.Text = dlg.FileName;
+                }
+            };
+            content.Controls.Add(btn);
+        }
+
+        y += 28;
+        return tb;
+    }
+
+    private Label makeLabel(string text)
+    {
+        var l = new Label();
+        l.SetBounds(LeftX, y + 3, 342, 22);
+        l.Text = text;
+        return l;
+    }
+
+    private NumericUpDown N(string label, int min, int max, int step)
+    {
+        content.Controls.Add(makeLabel(label));
+        var nud = new NumericUpDown();
+        nud.SetBounds(FieldX, y, 100, 24);
+        nud.Minimum = min; nud.Maximum = max; nud.Increment = step;
+        content.Controls.Add(nud);
+        y += 28;
+        return nud;
+    }
+
+    private CheckBox CB(string text)
+    {
+        var cb = new CheckBox();
+        cb.SetBounds(FieldX, y, FieldWidth, 22);
+        cb.Text = text;
+        content.Controls.Add(cb);
+        y += 23;
+        return cb;
+    }
+
+    private void H(string text)
+    {
+        var l = new Label();
+        l.SetBounds(LeftX, y + 4, 768, 20);
+        l.Font = new Font(Font, FontStyle.Bold);
+        l.Text = text;
+        content.Controls.Add(l);
+        y += 23;
+    }
+
+    private static readonly string[] LangTags = new[] { StringCache.DefaultTag(), StringCache.SecondLanguageTag(), StringCache.ThirdLanguageTag() };
+    private static readonly string[] DetectionTags = new[] { StringCache.DefaultTag(), StringCache.CachedText858(), StringCache.CachedText834(), StringCache.CachedText859() };
+
+    private void LoadfromConfig()
+    {
+    tbProcess.Text = _cfg.ConnectionProcessName;
+    tbExe.Text = _cfg.ConnectionAppPath;
+        nudWait.Value = Clamp(_cfg.ConnectionStartupWaitSec, 1, 120);
+        int di = Array.IndexOf(DetectionTags, (_cfg.DetectionMode ?? StringCache.DefaultTag()).Trim().ToLowerInvariant());
+        cbDetect.SelectedIndex = di < 0 ? 0 : di;
+        tbAdapterKw.Text = _cfg.AdapterKeywords;
+        tbConnectBtns.Text = _cfg.ConnectButtonNames;
+        cbKeepRunning.Checked = _cfg.KeepConnectionAppRunning;
+        cbAutoConnect.Checked = _cfg.AutoConnect;
+        nudRestart.Value = Clamp(_cfg.ConnectionRestartIfDownSec, 0, 3600);
+        tbPaths[0].Text = _cfg.TargetProcessPath;
+    tbArgs[0].Text = _cfg.TargetStartArgs;
+    tbPaths[1].Text = _cfg.Target2Path;     tbArgs[1].Text = _cfg.Target2Args;
+    tbPaths[2].Text = _cfg.Target3Path;     tbArgs[2].Text = _cfg.Target3Args;
+
+        for (int ti = 0; ti < 3; ti++) UpdateTargetProcName(ti);
+
+        cbKeepTarget.Checked = _cfg.KeepTargetsRunning;
+        cbStartOnLaunch.Checked = _cfg.StartTargetOnLaunch;
+        cbAutoRestartTarget.Checked = _cfg.AutoRestartTarget;
+        nudPoll.Value = Clamp(_cfg.PollIntervalMs, 200, 10000);
+        cbBlockFw.Checked = _cfg.UseFirewallBlock;
+    cbWhenMode.SelectedIndex = _cfg.CloseOnDrop ? 1 : 0;
+        cbRunElevatedTarget.Checked = _cfg.LaunchUnelevated;
+        cbNoUacLaunch.Checked = _cfg.NoUacLaunch;
+        cbAutostartLogon.Checked = _cfg.AutostartAtLogon;
+        cbAutostartLogon.Enabled = cbNoUacLaunch.Checked;
+        cbWatchdog.Checked = _cfg.Watchdog;
+        cbMinToTray.Checked = _cfg.MinimizeToTray;
+        cbShowOnDrop.Checked = _cfg.ShowOnDrop;
+        cbSound.Checked = _cfg.NotificationSound;
+        int li = Array.IndexOf(LangTags, (_cfg.Language ?? StringCache.DefaultTag()).Trim().ToLowerInvariant());
+        cbLang.SelectedIndex = li < 0 ? 0 : li;
+
+        tbProcess.Text = ProcNameFromPath(tbExe.Text, _cfg.ConnectionProcessName);
+    }
+
+    private static string ProcNameFromPath(string path, string fallback)
+    {
+        try
+        {
+            string p = (path ?? StringCache.DefaultValue()).Trim().Trim('"');
+            if (p.Length > 0)
+            {
+                string name = Path.GetFileNameWithoutExtension(p);
+                if (!string.IsNullOrEmpty(name)) return name;
+            }
+        }
+        catch { }
+        return StripExe(fallback);
+    }
+
+    private void UpdateTargetProcName(int index)
+    {
+        string name = ProcNameFromPath(tbPaths[index].Text, StringCache.DefaultValue());
+        lblOtherProc[index].Text = Localizer.T(StringCache.TargetLabelPrefix()) + (index + 1) +
+            (name.Length > 0 ? StringCache.CachedText835() + name + StringCache.CachedText857() : StringCache.CachedText856());
+    }
+
+    private static int Clamp(int value, int min, int max)
+    {
+        if (value < min) return min;
+        if (value > max) return max;
+        return value;
+    }
+
+    private static string StripExe(string name)
+    {
+        name = (name ?? StringCache.DefaultValue()).Trim();
+        if (name.EndsWith(StringCache.ExeExtension(), StringComparison.OrdinalIgnoreCase))
+            name = name.Substring(0, name.Length - 4);
+        return name;
+    }
+
+    private void SaveToConfig()
+    {
+    _cfg.ConnectionProcessName = StripExe(tbProcess.Text);
+    _cfg.ConnectionAppPath = tbExe.Text.Trim().Trim('"');
+        _cfg.ConnectionStartupWaitSec = (int)nudWait.Value;
+    _cfg.DetectionMode = DetectionTags[Math.Max(0, cbDetect.SelectedIndex)];
+        _cfg.AdapterKeywords = tbAdapterKw.Text.Trim();
+        _cfg.ConnectButtonNames = tbConnectBtns.Text.Trim();
+        _cfg.KeepConnectionAppRunning = cbKeepRunning.Checked;
+        _cfg.AutoConnect = cbAutoConnect.Checked;
+        _cfg.ConnectionRestartIfDownSec = (int)nudRestart.Value;
+        _cfg.TargetProcessPath = tbPaths[0].Text.Trim().Trim('"');
+        _cfg.TargetProcessName = ProcNameFromPath(_cfg.TargetProcessPath, _cfg.TargetProcessName);
+        _cfg.TargetStartArgs = tbArgs[0].Text.Trim();
+        _cfg.Target2Path = tbPaths[1].Text.Trim().Trim('"'); _cfg.Target2Args = tbArgs[1].Text.Trim();
+        _cfg.Target3Path = tbPaths[2].Text.Trim().Trim('"'); _cfg.Target3Args = tbArgs[2].Text.Trim();
+
+        _cfg.KeepTargetsRunning = cbKeepTarget.Checked;
+        _cfg.StartTargetOnLaunch = cbStartOnLaunch.Checked;
+        _cfg.AutoRestartTarget = cbAutoRestartTarget.Checked;
+        _cfg.PollIntervalMs = (int)nudPoll.Value;
+        _cfg.OnDropMode = cbWhenMode.SelectedIndex == 1 ? StringCache.SecondDropMode() : StringCache.FirstDropMode();
+        _cfg.UseFirewallBlock = cbWhenMode.SelectedIndex == 0 || cbBlockFw.Checked;
+        _cfg.LaunchUnelevated = cbRunElevatedTarget.Checked;
+        _cfg.NoUacLaunch = cbNoUacLaunch.Checked;
+        _cfg.AutostartAtLogon = cbAutostartLogon.Checked;
+        _cfg.Watchdog = cbWatchdog.Checked;
+        _cfg.MinimizeToTray = cbMinToTray.Checked;
+        _cfg.ShowOnDrop = cbShowOnDrop.Checked;
+        _cfg.NotificationSound = cbSound.Checked;
+        _cfg.Language = LangTags[Math.Max(0, cbLang.SelectedIndex)];
+    }
+
+    private void OnOk(object sender, EventArgs e)
+    {
+        SaveToConfig();
+    }
+
+    private void OnDiagnostics(object sender, EventArgs e)
+    {
+        var adapters = VpnMonitor.DescribeAdapters();
+        string proxy = VpnMonitor.GetSystemProxy();
+        string report =
+            Localizer.T(StringCache.StringAt651()) +
+            string.Join(StringCache.LineSeparator(), adapters.ToArray()) +
+            Localizer.T(StringCache.StringAt653()) + (proxy ?? Localizer.T(StringCache.NoneText())) +
+            Localizer.T(StringCache.StringAt655()) + VpnMonitor.BestInterfaceName() +
+            Localizer.T(StringCache.StringAt657()) +
+            Localizer.T(StringCache.StringAt659()) +
+            Localizer.T(StringCache.StringAt661());
+        _log.Info(Localizer.T(StringCache.StringAt663()) + (proxy ?? Localizer.T(StringCache.NoneText())) + StringCache.CachedText857());
+        foreach (var a in adapters) _log.Info(StringCache.CachedText832() + a);
+        ShowReport(Localizer.T(StringCache.StringAt665()), report);
+    }
+
+    private void OnAppDiagnostics(object sender, EventArgs e)
+    {
+        Cursor = Cursors.WaitCursor;
+        string dump;
+        try { dump = BrowsecAutomation.Dump(StripExe(tbProcess.Text)); }
+        catch (Exception ex) { dump = Localizer.T(StringCache.InspectFailedPrefix()) + ex.Message; }
+        finally { Cursor = Cursors.Default; }
+        dump += Localizer.T(StringCache.StringAt667()) + Localizer.T(StringCache.StringAt669());
+        ShowReport(Localizer.T(StringCache.StringAt671()), dump);
+    }
+
+    private void ShowReport(string title, string content)
+    {
+        using (var f = new Form())
+        {
+            f.Text = title;
+            f.StartPosition = FormStartPosition.CenterParent;
+            f.Size = new Size(900, 560);
+            var tb = new TextBox();
+            tb.Multiline = true; tb.ReadOnly = true; tb.ScrollBars = ScrollBars.Both; tb.WordWrap = false;
+            tb.Dock = DockStyle.Fill;
+            tb.Font = new Font(StringCache.StringAt744(), 9f);
+            tb.Text = content;
+            f.Controls.Add(tb);
+            f.ShowDialog(this);
+        }
+    }
+}
+
+// A TargetSpec represents one user-configured process entry.
+public class TargetSpec
+{
+    public readonly int Index; // original index
+    public string Path;
+    public readonly string Args;
+    public readonly string ProcName;
+    public bool PendingStart = false;
+    public int FailCount = 0;
+    public DateTime LastStartAttempt = DateTime.MinValue;
+    public DateTime NextRetry = DateTime.MinValue;
+    public string LastError = StringCache.DefaultValue();
+    public DateTime NextResolve = DateTime.MinValue;
+
+    public TargetSpec(int index, string path, string args, string procName)
+    {
+        Index = index; Path = (path ?? StringCache.DefaultValue()).Trim().Trim('"'); Args = args ?? StringCache.DefaultValue(); ProcName = procName ?? StringCache.DefaultValue();
+    }
+
+    public string Display { get { return ProcName; } }
+}
+
+}
