@@ -99,7 +99,7 @@ namespace Dropwall
                 }
                 else
                 {
-                    st.Mode = st.SecondsLeft > 0 ? LicenseMode.Trial : LicenseMode.Expired;
+                    st.Mode = st.SecondsLeft > 0 ? LicenseMode.Trial : LicenseMode.TrialExpired;
                 }
                 return st;
             }
