@@ -57,7 +57,11 @@ namespace Dropwall
                 if (File.Exists(FilePath))
                     return new JavaScriptSerializer().Deserialize<Config>(File.ReadAllText(FilePath, Encoding.UTF8)) ?? new Config();
             }
-            catch { }
+            catch
+            {
+                // Keep the unreadable file, which the next Save would overwrite.
+                try { File.Copy(FilePath, FilePath + ".bad", true); } catch { }
+            }
             return new Config();
         }
 

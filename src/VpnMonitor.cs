@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Microsoft.Win32;
@@ -60,13 +61,24 @@ namespace Dropwall
             }
         }
 
-        // The up, non-loopback interface that holds an IPv4 default gateway.
+        // The up, non-loopback interface that routing picks for the Internet: the one holding the local address
+        // of a UDP socket connected to an outside address (203.0.113.1, a documentation address; nothing is sent).
         public static string BestInterfaceName()
         {
+            IPAddress local;
+            try
+            {
+                using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                {
+                    s.Connect(IPAddress.Parse("203.0.113.1"), 53);
+                    local = ((IPEndPoint)s.LocalEndPoint).Address;
+                }
+            }
+            catch (SocketException) { return "(none)"; }
             foreach (NetworkInterface n in NetworkInterface.GetAllNetworkInterfaces())
             {
                 if (n.OperationalStatus != OperationalStatus.Up || n.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                if (n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
+                if (n.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(local)))
                     return n.Name;
             }
             return "(none)";

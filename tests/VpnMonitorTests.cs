@@ -41,5 +41,21 @@ namespace Dropwall.Tests
             Assert.False(Connected("route", "no-such-adapter"));
             Assert.Contains(VpnMonitor.DescribeAdapters(), line => line.StartsWith(best + " | "));
         }
+
+        [Fact]
+        public void RouteModeFollowsTheRouteRatherThanTheAdapterOrder()
+        {
+            // A VPN adapter after the physical one, both with a gateway, the VPN routing the outside address
+            // that the route check asks about (203.0.113.1, a documentation address; nothing is sent).
+            try
+            {
+                foreach (string args in new[] { "link add vpntest0 type veth peer name vpntest1", "addr add 10.213.0.2/24 dev vpntest0",
+                    "link set vpntest1 up", "link set vpntest0 up", "route add 203.0.113.0/24 via 10.213.0.1 dev vpntest0" })
+                    Assert.StartsWith("0\n", TestState.Run("ip", args));
+                Assert.Equal("vpntest0", VpnMonitor.BestInterfaceName());
+                Assert.True(Connected("route", "vpntest"));
+            }
+            finally { TestState.Run("ip", "link del vpntest0"); }
+        }
     }
 }
