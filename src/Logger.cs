@@ -17,7 +17,7 @@ namespace Dropwall
                 FileInfo fileInfo = new FileInfo(this.logPath);
                 if (fileInfo.Exists && fileInfo.Length > 5 * 1024 * 1024)
                 {
-                    string path = this.logPath + App.Localization.StringCache.CachedText821();
+                    string path = this.logPath + App.Localization.StringCache.OldLogSuffix();
                     if (File.Exists(path))
                         File.Delete(path);
                     File.Move(this.logPath, path);
@@ -34,13 +34,13 @@ namespace Dropwall
             {
                 string path = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                    App.Localization.StringCache.O());
+                    App.Localization.StringCache.ProgramName());
                 Directory.CreateDirectory(path);
-                return Path.Combine(path, App.Localization.StringCache.CachedText822());
+                return Path.Combine(path, App.Localization.StringCache.LogFileName());
             }
             catch
             {
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, App.Localization.StringCache.CachedText822());
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, App.Localization.StringCache.LogFileName());
             }
         }
 
@@ -48,28 +48,28 @@ namespace Dropwall
 
         public void Info(string message)
         {
-            this.Write(App.Localization.StringCache.CachedText823(), message);
+            this.Write(App.Localization.StringCache.InfoLevel(), message);
         }
 
         public void Warn(string message)
         {
-            this.Write(App.Localization.StringCache.CachedText824(), message);
+            this.Write(App.Localization.StringCache.WarnLevel(), message);
         }
 
         public void Error(string message)
         {
-            this.Write(App.Localization.StringCache.CachedText825(), message);
+            this.Write(App.Localization.StringCache.ErrorLevel(), message);
         }
 
         private void Write(string level, string message)
         {
             string logLine = string.Concat(new string[]
             {
-                App.Localization.StringCache.I(),
-                DateTime.Now.ToString(App.Localization.StringCache.CachedText826()),
-                App.Localization.StringCache.CachedText827(),
+                App.Localization.StringCache.LogLineStart(),
+                DateTime.Now.ToString(App.Localization.StringCache.LogTimeFormat()),
+                App.Localization.StringCache.LogTimeEnd(),
                 level,
-                App.Localization.StringCache.i(),
+                App.Localization.StringCache.Separator(),
                 message
             });
 

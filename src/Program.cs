@@ -35,18 +35,18 @@ namespace Licensing
             bool startedByTask = false;
             foreach (string arg in args)
             {
-                if (string.Equals(arg, StringCache.CachedText838(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(arg, StringCache.WaitSwitch(), StringComparison.OrdinalIgnoreCase))
                     waitForMutex = true;
             }
             foreach (string arg in args)
             {
-                if (string.Equals(arg, StringCache.CachedText841(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(arg, StringCache.TaskSwitch(), StringComparison.OrdinalIgnoreCase))
                     startedByTask = true;
             }
             foreach (string arg in args)
             {
-                if (string.Equals(arg, StringCache.CachedText842(), StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(arg, StringCache.CachedText843(), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(arg, StringCache.RemoveRulesSwitch(), StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(arg, StringCache.UninstallSwitch(), StringComparison.OrdinalIgnoreCase))
                     removeRules = true;
             }
 
@@ -57,7 +57,7 @@ namespace Licensing
 
                 if (removeRules)
                 {
-                    RelaunchElevated(StringCache.CachedText842());
+                    RelaunchElevated(StringCache.RemoveRulesSwitch());
                     return 0;
                 }
 
@@ -91,9 +91,9 @@ namespace Licensing
             {
                 if (IsInstanceRunning())
                     return 0;
-                if (GetSessionState != StringCache.CachedText828()
-                    && GetSessionState != StringCache.CachedText829()
-                    && GetSessionState != StringCache.StringAt720())
+                if (GetSessionState != StringCache.RunningState()
+                    && GetSessionState != StringCache.RestartState()
+                    && GetSessionState != StringCache.ShutdownState())
                     return 0;
                 IsRestarting = true;
             }
@@ -230,7 +230,7 @@ namespace Licensing
             {
                 ProcessStartInfo si = new ProcessStartInfo(Application.ExecutablePath, arguments);
                 si.UseShellExecute = true;
-                si.Verb = StringCache.CachedText846();
+                si.Verb = StringCache.RunAsVerb();
                 Process.Start(si);
             }
             catch (Win32Exception)

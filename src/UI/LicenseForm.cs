@@ -44,36 +44,36 @@ namespace Dropwall
 
         private void BuildUi()
         {
-            Text = Localizer.T(StringCache.bH()) + AppInfo.NameWithVersion;
+            Text = Localizer.T(StringCache.LicenceTitle()) + AppInfo.NameWithVersion;
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false; MinimizeBox = false; ShowInTaskbar = false;
-            Font = new Font(StringCache.StringAt743(), 9.5f);
+            Font = new Font(StringCache.UiFontName(), 9.5f);
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             int y = 15;
-            titleLabel = new Label(); titleLabel.SetBounds(15, y, 520, 26); titleLabel.Font = new Font(StringCache.StringAt743(), 11f, FontStyle.Bold); Controls.Add(titleLabel); y += 30;
+            titleLabel = new Label(); titleLabel.SetBounds(15, y, 520, 26); titleLabel.Font = new Font(StringCache.UiFontName(), 11f, FontStyle.Bold); Controls.Add(titleLabel); y += 30;
             detailLabel = new Label(); detailLabel.SetBounds(15, y, 520, 58); Controls.Add(detailLabel); y += 64;
 
-            Label lbl = new Label(); lbl.SetBounds(15, y + 4, 52, 22); lbl.Text = Localizer.T(StringCache.bI()); Controls.Add(lbl);
-            keyBox = new TextBox(); keyBox.SetBounds(70, y, 300, 26); keyBox.Font = new Font(StringCache.StringAt744(), 11f); keyBox.CharacterCasing = CharacterCasing.Upper; keyBox.MaxLength = 40; Controls.Add(keyBox);
-            activateButton = new Button(); activateButton.SetBounds(380, y - 1, 155, 30); activateButton.Text = Localizer.T(StringCache.bJ()); activateButton.Click += (s, e) => StartActivation(); Controls.Add(activateButton);
+            Label lbl = new Label(); lbl.SetBounds(15, y + 4, 52, 22); lbl.Text = Localizer.T(StringCache.KeyLabel()); Controls.Add(lbl);
+            keyBox = new TextBox(); keyBox.SetBounds(70, y, 300, 26); keyBox.Font = new Font(StringCache.MonospaceFontName(), 11f); keyBox.CharacterCasing = CharacterCasing.Upper; keyBox.MaxLength = 40; Controls.Add(keyBox);
+            activateButton = new Button(); activateButton.SetBounds(380, y - 1, 155, 30); activateButton.Text = Localizer.T(StringCache.ActivateText()); activateButton.Click += (s, e) => StartActivation(); Controls.Add(activateButton);
             y += 38;
             statusLabel = new Label(); statusLabel.SetBounds(15, y, 520, 44); Controls.Add(statusLabel); y += 50;
-            buyButton = new Button(); buyButton.SetBounds(15, y, 150, 32); buyButton.Text = Localizer.T(StringCache.bK()); buyButton.Click += delegate { OpenBuy(); }; Controls.Add(buyButton);
-            deactivateButton = new Button(); deactivateButton.SetBounds(175, y, 190, 32); deactivateButton.Text = Localizer.T(StringCache.bL()); deactivateButton.Click += delegate { StartDeactivation(); }; Controls.Add(deactivateButton);
-            closeButton = new Button(); closeButton.SetBounds(435, y, 100, 32); closeButton.Text = Localizer.T(StringCache.bM()); closeButton.DialogResult = DialogResult.Cancel; Controls.Add(closeButton);
+            buyButton = new Button(); buyButton.SetBounds(15, y, 150, 32); buyButton.Text = Localizer.T(StringCache.BuyText()); buyButton.Click += delegate { OpenBuy(); }; Controls.Add(buyButton);
+            deactivateButton = new Button(); deactivateButton.SetBounds(175, y, 190, 32); deactivateButton.Text = Localizer.T(StringCache.DeactivateText()); deactivateButton.Click += delegate { StartDeactivation(); }; Controls.Add(deactivateButton);
+            closeButton = new Button(); closeButton.SetBounds(435, y, 100, 32); closeButton.Text = Localizer.T(StringCache.CloseText()); closeButton.DialogResult = DialogResult.Cancel; Controls.Add(closeButton);
             CancelButton = closeButton; AcceptButton = activateButton;
             y += 44;
 
             if (AppInfo.DevBuild)
             {
-                GroupBox gb = new GroupBox(); gb.Text = Localizer.T(StringCache.bN()); gb.SetBounds(15, y, 520, 92); Controls.Add(gb);
-                Button b1 = new Button(); b1.SetBounds(10, 22, 160, 28); b1.Text = Localizer.T(StringCache.bO()); b1.Click += delegate { license.DevShiftTrial(1); Changed = true; RefreshView(); }; gb.Controls.Add(b1);
-                Button b2 = new Button(); b2.SetBounds(180, 22, 160, 28); b2.Text = Localizer.T(StringCache.bP()); b2.Click += delegate { license.DevResetTrial(); Changed = true; RefreshView(); }; gb.Controls.Add(b2);
-                Button b3 = new Button(); b3.SetBounds(350, 22, 160, 28); b3.Text = Localizer.T(StringCache.bQ()); b3.Click += delegate { ForgetLicense(); }; gb.Controls.Add(b3);
+                GroupBox gb = new GroupBox(); gb.Text = Localizer.T(StringCache.DevToolsTitle()); gb.SetBounds(15, y, 520, 92); Controls.Add(gb);
+                Button b1 = new Button(); b1.SetBounds(10, 22, 160, 28); b1.Text = Localizer.T(StringCache.ShiftTrialText()); b1.Click += delegate { license.DevShiftTrial(1); Changed = true; RefreshView(); }; gb.Controls.Add(b1);
+                Button b2 = new Button(); b2.SetBounds(180, 22, 160, 28); b2.Text = Localizer.T(StringCache.ResetTrialText()); b2.Click += delegate { license.DevResetTrial(); Changed = true; RefreshView(); }; gb.Controls.Add(b2);
+                Button b3 = new Button(); b3.SetBounds(350, 22, 160, 28); b3.Text = Localizer.T(StringCache.ForgetLicenceText()); b3.Click += delegate { ForgetLicense(); }; gb.Controls.Add(b3);
                 Label lu = new Label(); lu.SetBounds(10, 58, 500, 26); lu.ForeColor = Color.DimGray;
-                lu.Text = Localizer.T(StringCache.bT()) + (license.ServerUrl.Length > 0 ? license.ServerUrl : Localizer.T(StringCache.bU())); gb.Controls.Add(lu);
+                lu.Text = Localizer.T(StringCache.LicenceServerLabel()) + (license.ServerUrl.Length > 0 ? license.ServerUrl : Localizer.T(StringCache.NoneText())); gb.Controls.Add(lu);
                 y += 100;
             }
             ClientSize = new Size(550, y + 4);
@@ -87,16 +87,16 @@ namespace Dropwall
             switch (st.Mode)
             {
                 case LicenseMode.Full:
-                    titleLabel.Text = Localizer.T(StringCache.bV()); titleLabel.ForeColor = Color.Green;
-                    detailLabel.Text = Localizer.T(StringCache.bW()) + LicenseStatus.MaskKey(st.Key) + StringCache.W() + Localizer.T(StringCache.bX()) + Localizer.T(StringCache.bY());
+                    titleLabel.Text = Localizer.T(StringCache.LicensedText()); titleLabel.ForeColor = Color.Green;
+                    detailLabel.Text = Localizer.T(StringCache.KeyPrefix()) + LicenseStatus.MaskKey(st.Key) + StringCache.LineSeparator() + Localizer.T(StringCache.ActivatedText()) + Localizer.T(StringCache.ActivatedNote());
                     break;
                 case LicenseMode.Trial:
-                    titleLabel.Text = Localizer.T(StringCache.bZ()) + st.LeftText; titleLabel.ForeColor = st.SecondsLeft <= 86400 ? Color.DarkOrange : SystemColors.ControlText;
-                    detailLabel.Text = Localizer.T(StringCache.CA()) + st.TrialEndLocal.ToString(StringCache.StringAt745()) + StringCache.StringAt746() + Localizer.T(StringCache.CB());
+                    titleLabel.Text = Localizer.T(StringCache.TrialPrefix()) + st.LeftText; titleLabel.ForeColor = st.SecondsLeft <= 86400 ? Color.DarkOrange : SystemColors.ControlText;
+                    detailLabel.Text = Localizer.T(StringCache.TrialEndsOn()) + st.TrialEndLocal.ToString(StringCache.TrialEndFormat()) + StringCache.SentenceEnd() + Localizer.T(StringCache.TrialEndsNote());
                     break;
                 default:
-                    titleLabel.Text = Localizer.T(StringCache.CC()); titleLabel.ForeColor = Color.Red;
-                    detailLabel.Text = Localizer.T(StringCache.CD()) + Localizer.T(StringCache.CE());
+                    titleLabel.Text = Localizer.T(StringCache.TrialExpiredTitle()); titleLabel.ForeColor = Color.Red;
+                    detailLabel.Text = Localizer.T(StringCache.ExpiredText()) + Localizer.T(StringCache.ExpiredNote());
                     break;
             }
             bool full = st.Mode == LicenseMode.Full;
@@ -114,9 +114,9 @@ namespace Dropwall
             if (wait > 0)
             {
                 activateButton.Enabled = false;
-                activateButton.Text = wait > 60 ? Localizer.T(StringCache.CF()) + (int)Math.Ceiling(wait / 60.0) + Localizer.T(StringCache.CG()) : Localizer.T(StringCache.CF()) + (int)Math.Ceiling(wait) + Localizer.T(StringCache.N());
+                activateButton.Text = wait > 60 ? Localizer.T(StringCache.WaitPrefix()) + (int)Math.Ceiling(wait / 60.0) + Localizer.T(StringCache.MinutesSuffix()) : Localizer.T(StringCache.WaitPrefix()) + (int)Math.Ceiling(wait) + Localizer.T(StringCache.SecondsSuffix());
             }
-            else { activateButton.Enabled = true; activateButton.Text = Localizer.T(StringCache.bJ()); }
+            else { activateButton.Enabled = true; activateButton.Text = Localizer.T(StringCache.ActivateText()); }
         }
         private void ShowStatus(string text, bool ok)
         {
@@ -127,14 +127,14 @@ namespace Dropwall
             if (!activateButton.Enabled) return;
             string raw = keyBox.Text;
             if (LicenseManager.NormalizeKey(raw) == null)
-            { ShowStatus(Localizer.T(StringCache.Ch()), false); return; }
-            busy = true; UseWaitCursor = true; activateButton.Text = Localizer.T(StringCache.Ci()); UpdateActivateButton();
-            ShowStatus(Localizer.T(StringCache.Cj()), true); statusLabel.ForeColor = SystemColors.ControlText;
+            { ShowStatus(Localizer.T(StringCache.BadKeyFormat()), false); return; }
+            busy = true; UseWaitCursor = true; activateButton.Text = Localizer.T(StringCache.ActivatingText()); UpdateActivateButton();
+            ShowStatus(Localizer.T(StringCache.ContactingServer()), true); statusLabel.ForeColor = SystemColors.ControlText;
             System.Threading.Thread th = new System.Threading.Thread(delegate()
             {
                 LicenseResult r;
                 try { r = license.Activate(raw); }
-                catch (Exception ex) { r = new LicenseResult(); r.Message = Localizer.T(StringCache.BW()) + ex.Message; }
+                catch (Exception ex) { r = new LicenseResult(); r.Message = Localizer.T(StringCache.ErrorPrefix()) + ex.Message; }
                 try { BeginInvoke((Action)delegate { OnActivationDone(r); }); } catch { }
             });
             th.IsBackground = true; th.Start();
@@ -144,7 +144,7 @@ namespace Dropwall
             busy = false; UseWaitCursor = false;
             if (r.Ok)
             {
-                failedAttempts = 0; Changed = true; keyBox.Text = StringCache.a();
+                failedAttempts = 0; Changed = true; keyBox.Text = StringCache.DefaultValue();
                 ShowStatus(r.Message, true);
             }
             else
@@ -152,7 +152,7 @@ namespace Dropwall
                 if (!r.NetworkError)
                 {
                     failedAttempts++; retryAfter = DateTime.Now.AddSeconds(failedAttempts >= 5 ? 900 : 3);
-                    if (failedAttempts >= 5) { failedAttempts = 0; log.Warn(Localizer.T(StringCache.Ck())); }
+                    if (failedAttempts >= 5) { failedAttempts = 0; log.Warn(Localizer.T(StringCache.TooManyAttempts())); }
                 }
                 ShowStatus(r.Message, false);
             }
@@ -160,14 +160,14 @@ namespace Dropwall
         }
         private void StartDeactivation()
         {
-            if (MessageBox.Show(this, Localizer.T(StringCache.Cl()) + Localizer.T(StringCache.Cm()) + Localizer.T(StringCache.Cn()), StringCache.O(),
+            if (MessageBox.Show(this, Localizer.T(StringCache.DeactivateQuestion()) + Localizer.T(StringCache.DeactivateNote()) + Localizer.T(StringCache.DeactivateNoteEnd()), StringCache.ProgramName(),
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             busy = true; UseWaitCursor = true; deactivateButton.Enabled = false;
             System.Threading.Thread th = new System.Threading.Thread(delegate()
             {
                 LicenseResult r;
                 try { r = license.Deactivate(); }
-                catch (Exception ex) { r = new LicenseResult(); r.Message = Localizer.T(StringCache.BW()) + ex.Message; }
+                catch (Exception ex) { r = new LicenseResult(); r.Message = Localizer.T(StringCache.ErrorPrefix()) + ex.Message; }
                 try
                 {
                     BeginInvoke((Action)delegate
@@ -185,7 +185,7 @@ namespace Dropwall
 
         public static void OpenBuy()
         {
-            try { System.Diagnostics.Process.Start(StringCache.StringAt747(), StringCache.StringAt748()); } catch { }
+            try { System.Diagnostics.Process.Start(StringCache.ExplorerExe(), StringCache.BuyUrl()); } catch { }
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
@@ -196,7 +196,7 @@ namespace Dropwall
 
         private void ForgetLicense()
         {
-            if (MessageBox.Show(this, Localizer.T(StringCache.bR()) + Localizer.T(StringCache.bS()), StringCache.O(),
+            if (MessageBox.Show(this, Localizer.T(StringCache.ForgetLicenceQuestion()) + Localizer.T(StringCache.ForgetLicenceNote()), StringCache.ProgramName(),
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             license.DevForgetLicense(); Changed = true; RefreshView();
         }
@@ -210,7 +210,7 @@ namespace Dropwall
     public class LicenseStatus
     {
         public LicenseMode Mode;
-        public string Key = StringCache.a();
+        public string Key = StringCache.DefaultValue();
         public DateTime TrialEndLocal;
         public double SecondsLeft;
         public bool ProtectionAllowed { get { return Mode != LicenseMode.TrialExpired; } }
@@ -219,31 +219,31 @@ namespace Dropwall
             get
             {
                 TimeSpan left = TimeSpan.FromSeconds(Math.Max(0, SecondsLeft));
-                if (left.TotalDays >= 1) return (int)left.TotalDays + Localizer.T(StringCache.StringAt459()) + left.Hours + Localizer.T(StringCache.StringAt461());
-                if (left.TotalHours >= 1) return left.Hours + Localizer.T(StringCache.StringAt463()) + left.Minutes + Localizer.T(StringCache.CG());
-                return Math.Max(1, left.Minutes) + Localizer.T(StringCache.CG());
+                if (left.TotalDays >= 1) return (int)left.TotalDays + Localizer.T(StringCache.DaysSuffix()) + left.Hours + Localizer.T(StringCache.HoursSuffix());
+                if (left.TotalHours >= 1) return left.Hours + Localizer.T(StringCache.HoursSeparator()) + left.Minutes + Localizer.T(StringCache.MinutesSuffix());
+                return Math.Max(1, left.Minutes) + Localizer.T(StringCache.MinutesSuffix());
             }
         }
         public string ShortText
         {
             get
             {
-                if (Mode == LicenseMode.Full) return Localizer.T(StringCache.StringAt465());
-                if (Mode == LicenseMode.Trial) return Localizer.T(StringCache.StringAt467()) + LeftText;
-                return Localizer.T(StringCache.StringAt469());
+                if (Mode == LicenseMode.Full) return Localizer.T(StringCache.LicensedText());
+                if (Mode == LicenseMode.Trial) return Localizer.T(StringCache.TrialPrefix()) + LeftText;
+                return Localizer.T(StringCache.ExpiredShortText());
             }
         }
         public static string MaskKey(string key)
         {
-            if (string.IsNullOrEmpty(key) || key.Length < 8) return key ?? StringCache.a();
-            return key.Substring(0, 3) + StringCache.CachedText749() + key.Substring(key.Length - 4);
+            if (string.IsNullOrEmpty(key) || key.Length < 8) return key ?? StringCache.DefaultValue();
+            return key.Substring(0, 3) + StringCache.KeyMask() + key.Substring(key.Length - 4);
         }
     }
 
     public class LicenseResult
     {
         public bool Ok;
-        public string Message = StringCache.a();
+        public string Message = StringCache.DefaultValue();
         public bool NetworkError;
     }
 }

@@ -28,58 +28,58 @@ public class SettingsForm : Form
     {
         _cfg = cfg;
         _log = log;
-        Text = Localizer.T(StringCache.StringAt569()) + AppInfo.NameWithVersion;
+        Text = Localizer.T(StringCache.SettingsTitle()) + AppInfo.NameWithVersion;
         StartPosition = FormStartPosition.CenterScreen;
         FormBorderStyle = FormBorderStyle.Sizable; // make window maximizable / resizable
         MaximizeBox = true;
         MinimizeBox = false;
-        Font = new Font(StringCache.StringAt743(), 9f);
+        Font = new Font(StringCache.UiFontName(), 9f);
         try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
         content = new Panel { AutoScroll = true };
-        content.Controls.Add(makeLabel(StringCache.CachedText851()));
+        content.Controls.Add(makeLabel(StringCache.LanguageLabel()));
         cbLang = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         cbLang.Items.AddRange(new object[] {
-            StringCache.CachedText852(),
-            StringCache.CachedText853(),
-            StringCache.CachedText854() });
+            StringCache.AutoLanguage(),
+            StringCache.EnglishLanguage(),
+            StringCache.FrenchLanguage() });
         cbLang.SetBounds(FieldX, y, 220, 24);
         content.Controls.Add(cbLang);
         y += 30;
-        H(Localizer.T(StringCache.StringAt571()) + StringCache.Separator());
+        H(Localizer.T(StringCache.ConnectionAppHeading()) + StringCache.Separator());
 
-    tbExe = R(Localizer.T(StringCache.StringAt573()), true);
-    tbProcess = R(Localizer.T(StringCache.StringAt575()), false);
+    tbExe = R(Localizer.T(StringCache.ConnectionAppLabel()), true);
+    tbProcess = R(Localizer.T(StringCache.ProcessNameLabel()), false);
     tbProcess.ReadOnly = true;
     tbExe.TextChanged += delegate { tbProcess.Text = ProcNameFromPath(tbExe.Text, _cfg.ConnectionProcessName); };
 
-        nudWait = N(Localizer.T(StringCache.StringAt577()), 1, 120, 1);
+        nudWait = N(Localizer.T(StringCache.StartupWaitLabel()), 1, 120, 1);
 
-        content.Controls.Add(makeLabel(Localizer.T(StringCache.StringAt579())));
+        content.Controls.Add(makeLabel(Localizer.T(StringCache.DetectionLabel())));
         cbDetect = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        cbDetect.Items.AddRange(new object[] { Localizer.T(StringCache.StringAt581()), Localizer.T(StringCache.StringAt583()), Localizer.T(StringCache.StringAt585()), Localizer.T(StringCache.StringAt587()) });
+        cbDetect.Items.AddRange(new object[] { Localizer.T(StringCache.AutoDetection()), Localizer.T(StringCache.AdapterDetection()), Localizer.T(StringCache.ProxyDetection()), Localizer.T(StringCache.RouteDetection()) });
         cbDetect.SetBounds(FieldX, y, 420, 24); content.Controls.Add(cbDetect); y += 28;
-        tbAdapterKw = R(Localizer.T(StringCache.StringAt589()), false);
-        tbConnectBtns = R(Localizer.T(StringCache.StringAt591()), false);
-        cbKeepRunning = CB(Localizer.T(StringCache.StringAt593()));
-        cbAutoConnect = CB(Localizer.T(StringCache.StringAt595()));
-        nudRestart = N(Localizer.T(StringCache.StringAt597()), 0, 3600, 10);
+        tbAdapterKw = R(Localizer.T(StringCache.AdapterKeywordsLabel()), false);
+        tbConnectBtns = R(Localizer.T(StringCache.ConnectButtonsLabel()), false);
+        cbKeepRunning = CB(Localizer.T(StringCache.KeepRunningText()));
+        cbAutoConnect = CB(Localizer.T(StringCache.AutoConnectText()));
+        nudRestart = N(Localizer.T(StringCache.RestartIfDownLabel()), 0, 3600, 10);
 
         var btnInspect = new Button();
         btnInspect.SetBounds(FieldX, y + 2, 195, 28);
-        btnInspect.Text = Localizer.T(StringCache.StringAt599());
+        btnInspect.Text = Localizer.T(StringCache.NetworkDiagnosticsButton());
         btnInspect.Click += OnDiagnostics;
         content.Controls.Add(btnInspect);
 
         var btnInspectApp = new Button();
         btnInspectApp.SetBounds(FieldX + 205, y + 2, 195, 28);
-        btnInspectApp.Text = Localizer.T(StringCache.StringAt601());
+        btnInspectApp.Text = Localizer.T(StringCache.InspectAppButton());
         btnInspectApp.Click += OnAppDiagnostics;
         content.Controls.Add(btnInspectApp);
 
         y += 38;
 
-    H(Localizer.T(StringCache.StringAt603()));
+    H(Localizer.T(StringCache.TargetsHeading()));
 
             for (int ti = 0; ti < 3; ti++)
             {
@@ -87,24 +87,24 @@ public class SettingsForm : Form
                 tbPaths[ti] = R(StringCache.DefaultValue(), true);
                 lblOtherProc[ti] = lblTargetProc;
                 tbPaths[ti].TextChanged += delegate { UpdateTargetProcName(row); };
-                tbArgs[ti] = R(Localizer.T(StringCache.StringAt605()), false);
-                new ToolTip().SetToolTip(tbArgs[ti], Localizer.T(StringCache.StringAt607()));
+                tbArgs[ti] = R(Localizer.T(StringCache.StartArgsLabel()), false);
+                new ToolTip().SetToolTip(tbArgs[ti], Localizer.T(StringCache.StartArgsTip()));
             }
 
-            cbStartOnLaunch = CB(Localizer.T(StringCache.StringAt617()) + StringCache.Separator() + Localizer.T(StringCache.StringAt619()));
-            cbAutoRestartTarget = CB(Localizer.T(StringCache.StringAt621()));
-            cbKeepTarget = CB(Localizer.T(StringCache.StringAt623()));
+            cbStartOnLaunch = CB(Localizer.T(StringCache.StartOnLaunchText()) + StringCache.Separator() + Localizer.T(StringCache.StartOnLaunchNote()));
+            cbAutoRestartTarget = CB(Localizer.T(StringCache.AutoRestartTargetText()));
+            cbKeepTarget = CB(Localizer.T(StringCache.KeepTargetsText()));
 
-        H(Localizer.T(StringCache.StringAt625()));
-        nudPoll = N(Localizer.T(StringCache.StringAt627()), 200, 10000, 100);
+        H(Localizer.T(StringCache.ProtectionHeading()));
+        nudPoll = N(Localizer.T(StringCache.PollLabel()), 200, 10000, 100);
 
-        content.Controls.Add(makeLabel(Localizer.T(StringCache.StringAt629())));
+        content.Controls.Add(makeLabel(Localizer.T(StringCache.DropModeLabel())));
         cbWhenMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         cbWhenMode.SetBounds(FieldX, y, 420, 24);
-        cbWhenMode.Items.AddRange(new object[] { Localizer.T(StringCache.StringAt631()), Localizer.T(StringCache.StringAt633()) });
+        cbWhenMode.Items.AddRange(new object[] { Localizer.T(StringCache.BlockModeText()), Localizer.T(StringCache.CloseModeText()) });
         content.Controls.Add(cbWhenMode);
         y += 28;
-        cbBlockFw = CB(Localizer.T(StringCache.StringAt635()));
+        cbBlockFw = CB(Localizer.T(StringCache.FirewallBlockText()));
         cbWhenMode.SelectedIndexChanged += (s, e) =>
         {
             bool closeMode = cbWhenMode.SelectedIndex == 0;
@@ -112,15 +112,15 @@ public class SettingsForm : Form
             cbBlockFw.Enabled = !closeMode;
         };
 
-        cbRunElevatedTarget = CB(Localizer.T(StringCache.StringAt637()));
-        H(Localizer.T(StringCache.StringAt639()) + StringCache.Separator());
-        cbNoUacLaunch = CB(Localizer.T(StringCache.StringAt641()));
-        cbAutostartLogon = CB(Localizer.T(StringCache.StringAt643()));
+        cbRunElevatedTarget = CB(Localizer.T(StringCache.UnelevatedText()));
+        H(Localizer.T(StringCache.StartHeading()) + StringCache.Separator());
+        cbNoUacLaunch = CB(Localizer.T(StringCache.NoUacText()));
+        cbAutostartLogon = CB(Localizer.T(StringCache.LogonText()));
         cbNoUacLaunch.CheckedChanged += (s, e) => { cbAutostartLogon.Enabled = cbNoUacLaunch.Checked; };
-        cbWatchdog = CB(Localizer.T(StringCache.StringAt739()) + StringCache.Separator() + Localizer.T(StringCache.StringAt741()));
-        cbMinToTray = CB(Localizer.T(StringCache.StringAt645()));
-        cbShowOnDrop = CB(Localizer.T(StringCache.StringAt647()));
-        cbSound = CB(Localizer.T(StringCache.StringAt611()));
+        cbWatchdog = CB(Localizer.T(StringCache.WatchdogText()) + StringCache.Separator() + Localizer.T(StringCache.WatchdogNote()));
+        cbMinToTray = CB(Localizer.T(StringCache.MinimizeToTrayText()));
+        cbShowOnDrop = CB(Localizer.T(StringCache.ShowOnDropText()));
+        cbSound = CB(Localizer.T(StringCache.SoundText()));
 
         int desired = y + 8;
         int gutter = SystemInformation.VerticalScrollBarWidth + 6;
@@ -137,7 +137,7 @@ public class SettingsForm : Form
         var okbtn = new Button();
         okbtn.SetBounds(ClientSize.Width - 200, ClientSize.Height - 38, 90, 30);
         okbtn.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-        okbtn.Text = StringCache.CachedText855();
+        okbtn.Text = StringCache.OkText();
         okbtn.DialogResult = DialogResult.OK;
 
         okbtn.Click += OnOk;
@@ -145,7 +145,7 @@ public class SettingsForm : Form
         var cancel = new Button();
         cancel.SetBounds(ClientSize.Width - 104, ClientSize.Height - 38, 90, 30);
         cancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-        cancel.Text = Localizer.T(StringCache.StringAt649());
+        cancel.Text = Localizer.T(StringCache.CancelText());
         cancel.DialogResult = DialogResult.Cancel;
 
         AcceptButton = okbtn;
@@ -202,12 +202,12 @@ public class SettingsForm : Form
         {
             var btn = new Button();
             btn.SetBounds(LeftX + 732, y - 1, 36, 26);
-            btn.Text = StringCache.CachedText850();
+            btn.Text = StringCache.BrowseText();
             btn.Click += delegate
             {
                 using (var dlg = new OpenFileDialog())
                 {
-                    dlg.Filter = Localizer.T(StringCache.StringAt567());
+                    dlg.Filter = Localizer.T(StringCache.ProgramFileFilter());
                     try { dlg.FileName = tb.Text; } catch { }
                     if (dlg.ShowDialog(this) == DialogResult.OK) tb.Text = dlg.FileName;
                 }
@@ -259,7 +259,7 @@ public class SettingsForm : Form
     }
 
     private static readonly string[] LangTags = new[] { StringCache.DefaultTag(), StringCache.SecondLanguageTag(), StringCache.ThirdLanguageTag() };
-    private static readonly string[] DetectionTags = new[] { StringCache.DefaultTag(), StringCache.CachedText858(), StringCache.CachedText834(), StringCache.CachedText859() };
+    private static readonly string[] DetectionTags = new[] { StringCache.DefaultTag(), StringCache.AdapterMode(), StringCache.ProxyMode(), StringCache.RouteMode() };
 
     private void LoadfromConfig()
     {
@@ -319,7 +319,7 @@ public class SettingsForm : Form
     {
         string name = ProcNameFromPath(tbPaths[index].Text, StringCache.DefaultValue());
         lblOtherProc[index].Text = Localizer.T(StringCache.TargetLabelPrefix()) + (index + 1) +
-            (name.Length > 0 ? StringCache.CachedText835() + name + StringCache.CachedText857() : StringCache.CachedText856());
+            (name.Length > 0 ? StringCache.OpenParenthesis() + name + StringCache.CloseParenthesis() : StringCache.DefaultValue());
     }
 
     private static int Clamp(int value, int min, int max)
@@ -380,16 +380,16 @@ public class SettingsForm : Form
         var adapters = VpnMonitor.DescribeAdapters();
         string proxy = VpnMonitor.GetSystemProxy();
         string report =
-            Localizer.T(StringCache.StringAt651()) +
+            Localizer.T(StringCache.InterfacesReport()) +
             string.Join(StringCache.LineSeparator(), adapters.ToArray()) +
-            Localizer.T(StringCache.StringAt653()) + (proxy ?? Localizer.T(StringCache.NoneText())) +
-            Localizer.T(StringCache.StringAt655()) + VpnMonitor.BestInterfaceName() +
-            Localizer.T(StringCache.StringAt657()) +
-            Localizer.T(StringCache.StringAt659()) +
-            Localizer.T(StringCache.StringAt661());
-        _log.Info(Localizer.T(StringCache.StringAt663()) + (proxy ?? Localizer.T(StringCache.NoneText())) + StringCache.CachedText857());
-        foreach (var a in adapters) _log.Info(StringCache.CachedText832() + a);
-        ShowReport(Localizer.T(StringCache.StringAt665()), report);
+            Localizer.T(StringCache.ProxyReport()) + (proxy ?? Localizer.T(StringCache.NoneText())) +
+            Localizer.T(StringCache.RouteReport()) + VpnMonitor.BestInterfaceName() +
+            Localizer.T(StringCache.AdapterModeHelp()) +
+            Localizer.T(StringCache.ProxyModeHelp()) +
+            Localizer.T(StringCache.RouteModeHelp());
+        _log.Info(Localizer.T(StringCache.DiagnosticsLogPrefix()) + (proxy ?? Localizer.T(StringCache.NoneText())) + StringCache.CloseParenthesis());
+        foreach (var a in adapters) _log.Info(StringCache.ListIndent() + a);
+        ShowReport(Localizer.T(StringCache.NetworkDiagnosticsTitle()), report);
     }
 
     private void OnAppDiagnostics(object sender, EventArgs e)
@@ -399,8 +399,8 @@ public class SettingsForm : Form
         try { dump = BrowsecAutomation.Dump(StripExe(tbProcess.Text)); }
         catch (Exception ex) { dump = Localizer.T(StringCache.InspectFailedPrefix()) + ex.Message; }
         finally { Cursor = Cursors.Default; }
-        dump += Localizer.T(StringCache.StringAt667()) + Localizer.T(StringCache.StringAt669());
-        ShowReport(Localizer.T(StringCache.StringAt671()), dump);
+        dump += Localizer.T(StringCache.ConnectButtonHelp()) + Localizer.T(StringCache.ConnectButtonHelpEnd());
+        ShowReport(Localizer.T(StringCache.ConnectionAppTitle()), dump);
     }
 
     private void ShowReport(string title, string content)
@@ -413,7 +413,7 @@ public class SettingsForm : Form
             var tb = new TextBox();
             tb.Multiline = true; tb.ReadOnly = true; tb.ScrollBars = ScrollBars.Both; tb.WordWrap = false;
             tb.Dock = DockStyle.Fill;
-            tb.Font = new Font(StringCache.StringAt744(), 9f);
+            tb.Font = new Font(StringCache.MonospaceFontName(), 9f);
             tb.Text = content;
             f.Controls.Add(tb);
             f.ShowDialog(this);
