@@ -14,8 +14,8 @@ public class SettingsForm : Form
     private TextBox tbProcess, tbExe, tbAdapterKw, tbConnectBtns;
     private readonly TextBox[] tbPaths = new TextBox[3];
     private readonly TextBox[] tbArgs = new TextBox[3];
-    private readonly Label[] lblOtherProc = new Label[3];
-    private Label lblTargetProc;
+    private readonly Label[] targetLabels = new Label[3];
+    private Label lastLabel;
     private Panel content;
     private int y = 12;
 
@@ -46,24 +46,24 @@ public class SettingsForm : Form
         cbLang.SetBounds(FieldX, y, 220, 24);
         content.Controls.Add(cbLang);
         y += 30;
-        H(Localizer.T(StringCache.ConnectionAppHeading()) + StringCache.Separator());
+        Heading(Localizer.T(StringCache.ConnectionAppHeading()) + StringCache.Separator());
 
-    tbExe = R(Localizer.T(StringCache.ConnectionAppLabel()), true);
-    tbProcess = R(Localizer.T(StringCache.ProcessNameLabel()), false);
+    tbExe = TextRow(Localizer.T(StringCache.ConnectionAppLabel()), true);
+    tbProcess = TextRow(Localizer.T(StringCache.ProcessNameLabel()), false);
     tbProcess.ReadOnly = true;
     tbExe.TextChanged += delegate { tbProcess.Text = ProcNameFromPath(tbExe.Text, _cfg.ConnectionProcessName); };
 
-        nudWait = N(Localizer.T(StringCache.StartupWaitLabel()), 1, 120, 1);
+        nudWait = NumberRow(Localizer.T(StringCache.StartupWaitLabel()), 1, 120, 1);
 
         content.Controls.Add(makeLabel(Localizer.T(StringCache.DetectionLabel())));
         cbDetect = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         cbDetect.Items.AddRange(new object[] { Localizer.T(StringCache.AutoDetection()), Localizer.T(StringCache.AdapterDetection()), Localizer.T(StringCache.ProxyDetection()), Localizer.T(StringCache.RouteDetection()) });
-        cbDetect.SetBounds(FieldX, y, 420, 24); content.Controls.Add(cbDetect); y += 28;
-        tbAdapterKw = R(Localizer.T(StringCache.AdapterKeywordsLabel()), false);
-        tbConnectBtns = R(Localizer.T(StringCache.ConnectButtonsLabel()), false);
-        cbKeepRunning = CB(Localizer.T(StringCache.KeepRunningText()));
-        cbAutoConnect = CB(Localizer.T(StringCache.AutoConnectText()));
-        nudRestart = N(Localizer.T(StringCache.RestartIfDownLabel()), 0, 3600, 10);
+        cbDetect.SetBounds(FieldX, y, FieldWidth, 24); content.Controls.Add(cbDetect); y += 28;
+        tbAdapterKw = TextRow(Localizer.T(StringCache.AdapterKeywordsLabel()), false);
+        tbConnectBtns = TextRow(Localizer.T(StringCache.ConnectButtonsLabel()), false);
+        cbKeepRunning = CheckRow(Localizer.T(StringCache.KeepRunningText()));
+        cbAutoConnect = CheckRow(Localizer.T(StringCache.AutoConnectText()));
+        nudRestart = NumberRow(Localizer.T(StringCache.RestartIfDownLabel()), 0, 3600, 10);
 
         var btnInspect = new Button();
         btnInspect.SetBounds(FieldX, y + 2, 195, 28);
@@ -79,48 +79,48 @@ public class SettingsForm : Form
 
         y += 38;
 
-    H(Localizer.T(StringCache.TargetsHeading()));
+    Heading(Localizer.T(StringCache.TargetsHeading()));
 
             for (int ti = 0; ti < 3; ti++)
             {
                 int row = ti;
-                tbPaths[ti] = R(StringCache.DefaultValue(), true);
-                lblOtherProc[ti] = lblTargetProc;
+                tbPaths[ti] = TextRow(StringCache.DefaultValue(), true);
+                targetLabels[ti] = lastLabel;
                 tbPaths[ti].TextChanged += delegate { UpdateTargetProcName(row); };
-                tbArgs[ti] = R(Localizer.T(StringCache.StartArgsLabel()), false);
+                tbArgs[ti] = TextRow(Localizer.T(StringCache.StartArgsLabel()), false);
                 new ToolTip().SetToolTip(tbArgs[ti], Localizer.T(StringCache.StartArgsTip()));
             }
 
-            cbStartOnLaunch = CB(Localizer.T(StringCache.StartOnLaunchText()) + StringCache.Separator() + Localizer.T(StringCache.StartOnLaunchNote()));
-            cbAutoRestartTarget = CB(Localizer.T(StringCache.AutoRestartTargetText()));
-            cbKeepTarget = CB(Localizer.T(StringCache.KeepTargetsText()));
+            cbStartOnLaunch = CheckRow(Localizer.T(StringCache.StartOnLaunchText()) + StringCache.Separator() + Localizer.T(StringCache.StartOnLaunchNote()));
+            cbAutoRestartTarget = CheckRow(Localizer.T(StringCache.AutoRestartTargetText()));
+            cbKeepTarget = CheckRow(Localizer.T(StringCache.KeepTargetsText()));
 
-        H(Localizer.T(StringCache.ProtectionHeading()));
-        nudPoll = N(Localizer.T(StringCache.PollLabel()), 200, 10000, 100);
+        Heading(Localizer.T(StringCache.ProtectionHeading()));
+        nudPoll = NumberRow(Localizer.T(StringCache.PollLabel()), 200, 10000, 100);
 
         content.Controls.Add(makeLabel(Localizer.T(StringCache.DropModeLabel())));
         cbWhenMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        cbWhenMode.SetBounds(FieldX, y, 420, 24);
+        cbWhenMode.SetBounds(FieldX, y, FieldWidth, 24);
         cbWhenMode.Items.AddRange(new object[] { Localizer.T(StringCache.BlockModeText()), Localizer.T(StringCache.CloseModeText()) });
         content.Controls.Add(cbWhenMode);
         y += 28;
-        cbBlockFw = CB(Localizer.T(StringCache.FirewallBlockText()));
+        cbBlockFw = CheckRow(Localizer.T(StringCache.FirewallBlockText()));
         cbWhenMode.SelectedIndexChanged += (s, e) =>
         {
-            bool closeMode = cbWhenMode.SelectedIndex == 0;
-            if (closeMode) cbBlockFw.Checked = true;
-            cbBlockFw.Enabled = !closeMode;
+            bool blockMode = cbWhenMode.SelectedIndex == 0;
+            if (blockMode) cbBlockFw.Checked = true;
+            cbBlockFw.Enabled = !blockMode;
         };
 
-        cbRunElevatedTarget = CB(Localizer.T(StringCache.UnelevatedText()));
-        H(Localizer.T(StringCache.StartHeading()) + StringCache.Separator());
-        cbNoUacLaunch = CB(Localizer.T(StringCache.NoUacText()));
-        cbAutostartLogon = CB(Localizer.T(StringCache.LogonText()));
+        cbRunElevatedTarget = CheckRow(Localizer.T(StringCache.UnelevatedText()));
+        Heading(Localizer.T(StringCache.StartHeading()) + StringCache.Separator());
+        cbNoUacLaunch = CheckRow(Localizer.T(StringCache.NoUacText()));
+        cbAutostartLogon = CheckRow(Localizer.T(StringCache.LogonText()));
         cbNoUacLaunch.CheckedChanged += (s, e) => { cbAutostartLogon.Enabled = cbNoUacLaunch.Checked; };
-        cbWatchdog = CB(Localizer.T(StringCache.WatchdogText()) + StringCache.Separator() + Localizer.T(StringCache.WatchdogNote()));
-        cbMinToTray = CB(Localizer.T(StringCache.MinimizeToTrayText()));
-        cbShowOnDrop = CB(Localizer.T(StringCache.ShowOnDropText()));
-        cbSound = CB(Localizer.T(StringCache.SoundText()));
+        cbWatchdog = CheckRow(Localizer.T(StringCache.WatchdogText()) + StringCache.Separator() + Localizer.T(StringCache.WatchdogNote()));
+        cbMinToTray = CheckRow(Localizer.T(StringCache.MinimizeToTrayText()));
+        cbShowOnDrop = CheckRow(Localizer.T(StringCache.ShowOnDropText()));
+        cbSound = CheckRow(Localizer.T(StringCache.SoundText()));
 
         int desired = y + 8;
         int gutter = SystemInformation.VerticalScrollBarWidth + 6;
@@ -128,11 +128,11 @@ public class SettingsForm : Form
         int adjusted = Math.Min(desired + 48, maxAllowed);
         ClientSize = new Size(796 + gutter, adjusted);
 
-        var pnlFooter = new Label();
-        pnlFooter.BorderStyle = BorderStyle.Fixed3D;
-        pnlFooter.AutoSize = false;
-        pnlFooter.SetBounds(0, ClientSize.Height - 48, ClientSize.Width, 2);
-        pnlFooter.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+        var footerLine = new Label();
+        footerLine.BorderStyle = BorderStyle.Fixed3D;
+        footerLine.AutoSize = false;
+        footerLine.SetBounds(0, ClientSize.Height - 48, ClientSize.Width, 2);
+        footerLine.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
         var okbtn = new Button();
         okbtn.SetBounds(ClientSize.Width - 200, ClientSize.Height - 38, 90, 30);
@@ -155,14 +155,14 @@ public class SettingsForm : Form
         content.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
         Controls.Add(content);
-        Controls.Add(pnlFooter);
+        Controls.Add(footerLine);
         Controls.Add(okbtn);
         Controls.Add(cancel);
 
         // Start at a reasonable size but allow resize and maximize. Also set a minimum size so content doesn't get clipped catastrophically.
         MinimumSize = new Size(520, 320);
 
-        LoadfromConfig();
+        LoadFromConfig();
     }
 
     private ComboBox cbDetect, cbWhenMode, cbLang;
@@ -189,10 +189,10 @@ public class SettingsForm : Form
 
     // ---- Buttons & dynamic control creation ---------------------------------
 
-    private TextBox R(string label, bool hasBrowse)
+    private TextBox TextRow(string label, bool hasBrowse)
     {
-        lblTargetProc = makeLabel(label);
-        content.Controls.Add(lblTargetProc);
+        lastLabel = makeLabel(label);
+        content.Controls.Add(lastLabel);
 
         var tb = new TextBox();
         tb.SetBounds(FieldX, y, hasBrowse ? FieldWidth - 40 : FieldWidth, 24);
@@ -227,7 +227,7 @@ public class SettingsForm : Form
         return l;
     }
 
-    private NumericUpDown N(string label, int min, int max, int step)
+    private NumericUpDown NumberRow(string label, int min, int max, int step)
     {
         content.Controls.Add(makeLabel(label));
         var nud = new NumericUpDown();
@@ -238,7 +238,7 @@ public class SettingsForm : Form
         return nud;
     }
 
-    private CheckBox CB(string text)
+    private CheckBox CheckRow(string text)
     {
         var cb = new CheckBox();
         cb.SetBounds(FieldX, y, FieldWidth, 22);
@@ -248,7 +248,7 @@ public class SettingsForm : Form
         return cb;
     }
 
-    private void H(string text)
+    private void Heading(string text)
     {
         var l = new Label();
         l.SetBounds(LeftX, y + 4, 768, 20);
@@ -261,7 +261,7 @@ public class SettingsForm : Form
     private static readonly string[] LangTags = new[] { StringCache.DefaultTag(), StringCache.SecondLanguageTag(), StringCache.ThirdLanguageTag() };
     private static readonly string[] DetectionTags = new[] { StringCache.DefaultTag(), StringCache.AdapterMode(), StringCache.ProxyMode(), StringCache.RouteMode() };
 
-    private void LoadfromConfig()
+    private void LoadFromConfig()
     {
     tbProcess.Text = _cfg.ConnectionProcessName;
     tbExe.Text = _cfg.ConnectionAppPath;
@@ -318,7 +318,7 @@ public class SettingsForm : Form
     private void UpdateTargetProcName(int index)
     {
         string name = ProcNameFromPath(tbPaths[index].Text, StringCache.DefaultValue());
-        lblOtherProc[index].Text = Localizer.T(StringCache.TargetLabelPrefix()) + (index + 1) +
+        targetLabels[index].Text = Localizer.T(StringCache.TargetLabelPrefix()) + (index + 1) +
             (name.Length > 0 ? StringCache.OpenParenthesis() + name + StringCache.CloseParenthesis() : StringCache.DefaultValue());
     }
 
