@@ -155,7 +155,7 @@ namespace Dropwall
                 GetWindowThreadProcessId(shellWindow, out shellPid);
                 if (shellPid == 0) { win32Error = -2; return false; }
 
-                shellProcess = OpenProcess(0x0400u /* PROCESS_QUERY_INFORMATION */, false, shellPid);
+                shellProcess = OpenProcess(PROCESS_QUERY_INFORMATION, false, shellPid);
                 if (shellProcess == IntPtr.Zero) { win32Error = Marshal.GetLastWin32Error(); return false; }
 
                 if (!OpenProcessToken(shellProcess, TOKEN_DUPLICATE, out shellToken))

@@ -22,7 +22,7 @@ namespace Licensing
         public static bool IsRestarting { get; private set; }
 
         // The session state read from state.txt at startup.
-        public static string GetSessionState { get; private set; }
+        public static string PreviousSessionState { get; private set; }
 
         [STAThread]
         private static int Main(string[] args)
@@ -86,14 +86,14 @@ namespace Licensing
                 return 0;
             }
 
-            GetSessionState = SessionState.Read();
+            PreviousSessionState = SessionState.Read();
             if (startedByTask)
             {
                 if (IsInstanceRunning())
                     return 0;
-                if (GetSessionState != StringCache.RunningState()
-                    && GetSessionState != StringCache.RestartState()
-                    && GetSessionState != StringCache.ShutdownState())
+                if (PreviousSessionState != StringCache.RunningState()
+                    && PreviousSessionState != StringCache.RestartState()
+                    && PreviousSessionState != StringCache.ShutdownState())
                     return 0;
                 IsRestarting = true;
             }
@@ -120,7 +120,7 @@ namespace Licensing
                     return 1;
                 }
 
-                GetSessionState = SessionState.Read();
+                PreviousSessionState = SessionState.Read();
                 using (EventWaitHandle showWindowEvent = CreateShowWindowEvent())
                 {
                     AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
